@@ -113,7 +113,7 @@ internal class Setup : Form {
         // Every package entry must sit under the ZennoTia/ folder; anything else rejects the whole
         // package.
         if(!entry.FullName.StartsWith("ZennoTia/",StringComparison.Ordinal))throw new Exception("Pacote inválido");
-        string relative=entry.FullName.Substring(7);
+        string relative=entry.FullName.Substring(9);
         string path=Path.GetFullPath(Path.Combine(destination,relative.Replace('/',Path.DirectorySeparatorChar)));
         // The resolved path must stay strictly inside the destination, so entries containing ".."
         // or rooted names cannot write outside it.
