@@ -66,11 +66,11 @@ namespace App {
       UdpClient socket = discovery = new UdpClient(4177);
       byte[] identity = Encoding.UTF8.GetBytes(StringPool.Text252() + InstanceId + StringPool.Text082() + Convert.ToBase64String(Encoding.UTF8.GetBytes(Environment.MachineName)));
       Thread thread = new Thread(() => {
+        // A reset from a peer that went away is skipped; Dispose's close ends the loop.
         while (discovery == socket) {
           try {
             IPEndPoint sender = null;
             if (Encoding.UTF8.GetString(socket.Receive(ref sender)).Trim() == StringPool.Text133()) socket.Send(identity, identity.Length, sender);
-          // A reset from a peer that went away is skipped; Dispose's close ends the loop.
           } catch (SocketException) { } catch (ObjectDisposedException) { return; }
         }
       });

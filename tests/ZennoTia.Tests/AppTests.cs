@@ -21,7 +21,7 @@ namespace ZennoTia.Tests {
 
     PairingService Service(bool approve) { return new PairingService(folder) { PairingApprover = name => { asked.Add(name); return approve; } }; }
 
-    internal static string Handshake(string device, string name) { return StringPool.Text135() + device + StringPool.Text082() + name; }
+    static string Handshake(string device, string name) { return StringPool.Text135() + device + StringPool.Text082() + name; }
 
     [Fact]
     public void A_new_phone_needs_approval_a_known_one_does_not_until_the_pairings_are_cleared() {
