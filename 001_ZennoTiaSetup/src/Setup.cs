@@ -75,10 +75,10 @@ internal class Setup : Form {
         Text = UninstallMode ? "ZennoTia • Desinstalar" : "ZennoTia • Instalação";
         Width = 650; Height = 560; FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = false; StartPosition = FormStartPosition.CenterScreen;
         BackColor = ColorTranslator.FromHtml("#F3F2EC"); ForeColor = ColorTranslator.FromHtml("#18231E"); Font = new Font("Segoe UI", 10);
-        using (Stream s=Assembly.GetExecutingAssembly().GetManifestResourceStream("ZennoTia.logo")) {
-            PictureBox logo=new PictureBox{Left=32,Top=24,Width=72,Height=72,SizeMode=PictureBoxSizeMode.Zoom,Image=Image.FromStream(s)};
-            Controls.Add(logo);
-        }
+        // Image.FromStream needs its stream open for as long as the image lives, so the logo's stream
+        // is not disposed.
+        PictureBox logo=new PictureBox{Left=32,Top=24,Width=72,Height=72,SizeMode=PictureBoxSizeMode.Zoom,Image=Image.FromStream(Assembly.GetExecutingAssembly().GetManifestResourceStream("ZennoTia.logo"))};
+        Controls.Add(logo);
         using (Stream s=Assembly.GetExecutingAssembly().GetManifestResourceStream("ZennoTia.icon")) Icon=new Icon(s);
         var title=new Label{Left=120,Top=27,Width=460,Height=35,Text="ZennoTia",Font=new Font("Segoe UI",24,FontStyle.Bold)}; Controls.Add(title);
         Controls.Add(new Label{Left=122,Top=67,Width=450,Height=25,Text="Seu celular. Sua próxima webcam.",ForeColor=ColorTranslator.FromHtml("#27734C")});

@@ -15,7 +15,9 @@ static bool Admin { get { return new System.Security.Principal.WindowsPrincipal(
 [STAThread] static int Main(string[] args){ Application.EnableVisualStyles(); var form=new NetworkSetup(); try{ if(args.Length==1&&args[0]=="--apply-silent") return form.Apply()?0:1; if(args.Length>0&&args[0]=="--render"){ form.Show(); Application.DoEvents(); using(var bmp=new Bitmap(form.Width,form.Height)){form.DrawToBitmap(bmp,new Rectangle(0,0,bmp.Width,bmp.Height)); bmp.Save(Path.Combine(Root,"network-preview.png"));} return 0; } if(args.Length>0&&args[0]=="--apply")form.Shown+=delegate{form.Apply();}; Application.Run(form); }finally{form.Dispose();} return 0; }
 private NetworkSetup(){
  Text="ZennoTia • Configurar rede"; Width=600; Height=450; MaximizeBox=false; FormBorderStyle=FormBorderStyle.FixedDialog; StartPosition=FormStartPosition.CenterScreen; BackColor=ColorTranslator.FromHtml("#F3F2EC"); ForeColor=ColorTranslator.FromHtml("#18231E"); Font=new Font("Segoe UI",10); using(var i=Assembly.GetExecutingAssembly().GetManifestResourceStream("ZennoTia.icon"))Icon=new Icon(i);
- using(var s=Assembly.GetExecutingAssembly().GetManifestResourceStream("ZennoTia.logo"))Controls.Add(new PictureBox{Left=24,Top=22,Width=64,Height=64,Image=Image.FromStream(s),SizeMode=PictureBoxSizeMode.Zoom});
+ // Image.FromStream needs its stream open for as long as the image lives, so the logo's stream
+ // is not disposed.
+ Controls.Add(new PictureBox{Left=24,Top=22,Width=64,Height=64,Image=Image.FromStream(Assembly.GetExecutingAssembly().GetManifestResourceStream("ZennoTia.logo")),SizeMode=PictureBoxSizeMode.Zoom});
  Controls.Add(new Label{Left=110,Top=26,Width=420,Height=40,Text="ZennoTia",Font=new Font("Segoe UI",24,FontStyle.Bold)});
  Controls.Add(new Label{Left=110,Top=64,Width=420,Height=28,Text="Seu celular. Sua próxima webcam.",ForeColor=ColorTranslator.FromHtml("#27734C")});
  Controls.Add(new Label{Left=24,Top=118,Width=535,Height=85,Text="Celular no Wi-Fi e computador por cabo podem usar o mesmo roteador. Na sua rede doméstica confiável, escolha o perfil Privado do Windows. As regras ZennoTia permitem somente câmera e descoberta na rede local."});
