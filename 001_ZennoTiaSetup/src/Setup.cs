@@ -168,9 +168,10 @@ internal class Setup : Form {
         Console.WriteLine("PASS ZennoTia installer payload, extraction boundaries and file hashes");
     }
     static void Run(string exe,string arguments) {
-        // A helper that runs past 30 s is killed and reported as failed. Exit code 2 gets its own
-        // message; any other nonzero code reports the helper's stderr.
-        using(Process p=Process.Start(new ProcessStartInfo(exe,arguments){UseShellExecute=false,CreateNoWindow=true,RedirectStandardOutput=true,RedirectStandardError=true,WorkingDirectory=Path.GetDirectoryName(exe)})){ if(!p.WaitForExit(30000)){p.Kill();throw new Exception("O Windows não concluiu a operação da câmera. Feche os aplicativos que a utilizam e tente novamente.");} string err=p.StandardError.ReadToEnd(); if(p.ExitCode==2)throw new Exception("O Windows não conseguiu iniciar o vídeo da ZennoTia (0xC00D3704). Feche o aplicativo Câmera e outros programas que usam vídeo e clique em Instalar novamente. O dispositivo foi registrado, mas a captura ainda precisa ser verificada."); if(p.ExitCode!=0)throw new Exception("Não foi possível configurar a câmera ZennoTia: "+err.Trim()); }
+        // Both pipes are read while the helper runs, so a full pipe cannot block it. A helper that
+        // runs past 30 s is killed and reported as failed. Exit code 2 gets its own message; any
+        // other nonzero code reports the helper's stderr.
+        using(Process p=Process.Start(new ProcessStartInfo(exe,arguments){UseShellExecute=false,CreateNoWindow=true,RedirectStandardOutput=true,RedirectStandardError=true,WorkingDirectory=Path.GetDirectoryName(exe)})){ p.BeginOutputReadLine(); var err=p.StandardError.ReadToEndAsync(); if(!p.WaitForExit(30000)){p.Kill();throw new Exception("O Windows não concluiu a operação da câmera. Feche os aplicativos que a utilizam e tente novamente.");} if(p.ExitCode==2)throw new Exception("O Windows não conseguiu iniciar o vídeo da ZennoTia (0xC00D3704). Feche o aplicativo Câmera e outros programas que usam vídeo e clique em Instalar novamente. O dispositivo foi registrado, mas a captura ainda precisa ser verificada."); if(p.ExitCode!=0)throw new Exception("Não foi possível configurar a câmera ZennoTia: "+err.Result.Trim()); }
     }
     static void RequireSupportedWindows() {
         SystemInfo info; GetNativeSystemInfo(out info);

@@ -93,9 +93,9 @@ Find<CheckBox>(StringPool.Text034()).Checked+=OnOptionChecked;
 Find<CheckBox>(StringPool.Text034()).Unchecked+=OnOptionUnchecked;
 window.Closed+=OnWindowClosed;
 UpdateStreamSettings();SetMode(false);
-// The external tool gets 3 s to exit with code 0. It is killed if still running, and any failure
-// leaves it shown as not ready.
-statusTimer=new DispatcherTimer();statusTimer.Interval=TimeSpan.FromSeconds(1);statusTimer.Tick+=OnStatusTimerTick;statusTimer.Start();bool toolReady=false;string toolPath=Path.Combine(AppDomain.CurrentDomain.BaseDirectory,StringPool.Text035());if(File.Exists(toolPath)){try{using(var process=Process.Start(new ProcessStartInfo(toolPath,StringPool.Text036()){UseShellExecute=false,CreateNoWindow=true,RedirectStandardOutput=true,RedirectStandardError=true})){if(process.WaitForExit(3000))toolReady=process.ExitCode==0;else process.Kill();}}catch{}}Find<TextBlock>(StringPool.Text037()).Text=toolReady?StringPool.Text039():StringPool.Text038();Find<Button>(StringPool.Text040()).IsEnabled=true;Find<Button>(StringPool.Text040()).Click+=OnPreviewClicked;}
+// The external tool gets 3 s to exit with code 0, its output drained so a full pipe cannot block it.
+// It is killed if still running, and any failure leaves it shown as not ready.
+statusTimer=new DispatcherTimer();statusTimer.Interval=TimeSpan.FromSeconds(1);statusTimer.Tick+=OnStatusTimerTick;statusTimer.Start();bool toolReady=false;string toolPath=Path.Combine(AppDomain.CurrentDomain.BaseDirectory,StringPool.Text035());if(File.Exists(toolPath)){try{using(var process=Process.Start(new ProcessStartInfo(toolPath,StringPool.Text036()){UseShellExecute=false,CreateNoWindow=true,RedirectStandardOutput=true,RedirectStandardError=true})){process.BeginOutputReadLine();process.BeginErrorReadLine();if(process.WaitForExit(3000))toolReady=process.ExitCode==0;else process.Kill();}}catch{}}Find<TextBlock>(StringPool.Text037()).Text=toolReady?StringPool.Text039():StringPool.Text038();Find<Button>(StringPool.Text040()).IsEnabled=true;Find<Button>(StringPool.Text040()).Click+=OnPreviewClicked;}
 /// <summary>
 /// The config watcher is refreshed only when the mode actually changes.
 /// </summary>
