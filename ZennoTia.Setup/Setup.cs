@@ -30,7 +30,7 @@ internal class Setup : Form {
             if (args.Length == 1 && args[0] == "--install-user" && !UninstallMode) { using (Setup f = new Setup()) f.Install(); Console.WriteLine("PASS ZennoTia installation, device registration and system frame capture"); return 0; }
             // Draws the form off-screen and saves it as installer-preview.png next to the
             // executable, for checking the layout without clicking through it.
-            if (args.Length > 0 && args[0] == "--render") { Application.EnableVisualStyles(); Setup f = new Setup(); try { f.Show(); Application.DoEvents(); f.PerformLayout(); Bitmap bmp = new Bitmap(f.Width,f.Height); try { f.DrawToBitmap(bmp,new Rectangle(0,0,bmp.Width,bmp.Height)); bmp.Save(Path.Combine(Root,"installer-preview.png"), ImageFormat.Png); } finally { if (bmp != null) ((IDisposable)bmp).Dispose(); } } finally { if (f != null) ((IDisposable)f).Dispose(); } return 0; }
+            if (args.Length > 0 && args[0] == "--render") { Application.EnableVisualStyles(); using (Setup f = new Setup()) { f.Show(); Application.DoEvents(); f.PerformLayout(); using (Bitmap bmp = new Bitmap(f.Width,f.Height)) { f.DrawToBitmap(bmp,new Rectangle(0,0,bmp.Width,bmp.Height)); bmp.Save(Path.Combine(Root,"installer-preview.png"), ImageFormat.Png); } } return 0; }
             if (args.Length > 0 && args[0] == "--verify") {
                 string dir=Path.GetFullPath(args[1]);
                 // The test folder must lie strictly inside Root\installer-test. The appended
@@ -242,12 +242,12 @@ internal class Setup : Form {
         // Removal requires that this executable runs from the install target and that the marker
         // exists.
         if(!Root.Equals(root,StringComparison.OrdinalIgnoreCase)||!File.Exists(Path.Combine(Root,"zennotia-install.marker")))throw new Exception("Instalação ZennoTia não identificada.");
-        string m=Path.Combine(Root,"dist","ZennoTiaCameraSystem.exe");
-        if(File.Exists(m))Run(m,"--remove");
+        string utility=Path.Combine(Root,"dist","ZennoTiaCameraSystem.exe");
+        if(File.Exists(utility))Run(utility,"--remove");
         // Each registry view is checked. A bitness is unregistered only when its registered server
         // path lies under this install folder.
-        foreach(string b in Environment.Is64BitOperatingSystem?new[]{"64","32"}:new[]{"32"}) using(RegistryKey m32=RegistryKey.OpenBaseKey(RegistryHive.CurrentUser,b=="64"?RegistryView.Registry64:RegistryView.Registry32))
-        using(RegistryKey clsid=m32.OpenSubKey(@"Software\Classes\CLSID\{8C2D56BD-9221-4E78-A14F-BA6D49D39120}\InprocServer32"))
+        foreach(string b in Environment.Is64BitOperatingSystem?new[]{"64","32"}:new[]{"32"}) using(RegistryKey user=RegistryKey.OpenBaseKey(RegistryHive.CurrentUser,b=="64"?RegistryView.Registry64:RegistryView.Registry32))
+        using(RegistryKey clsid=user.OpenSubKey(@"Software\Classes\CLSID\{8C2D56BD-9221-4E78-A14F-BA6D49D39120}\InprocServer32"))
         if(clsid!=null&&Convert.ToString(clsid.GetValue("")).StartsWith(Root+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase))Run(Path.Combine(Root,"dist","CameraCheck"+b+".exe"),"--unregister");
         string pasta=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs),"ZennoTia");
         foreach(string name in new[]{"ZennoTia.lnk","Desinstalar ZennoTia.lnk","Configurar rede ZennoTia.lnk"}){string path=Path.Combine(pasta,name);if(File.Exists(path))File.Delete(path);}
