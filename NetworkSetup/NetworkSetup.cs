@@ -24,8 +24,8 @@ private NetworkSetup(){
  status=new Label{Left=24,Top=213,Width=535,Height=55,Text="A liberação solicita autorização de administrador. Não desativa o firewall nem muda o perfil da rede."}; Controls.Add(status);
  // Without admin rights, the window relaunches itself elevated with --apply and closes. Cancelling
  // the elevation prompt throws, so this window stays open.
- var b=new Button{Left=24,Top=284,Width=535,Height=42,Text="Liberar ZennoTia na rede privada",BackColor=ColorTranslator.FromHtml("#27734C"),ForeColor=Color.Black,FlatStyle=FlatStyle.Flat}; Controls.Add(b); b.Click+=delegate{ if(Admin)Apply(); else { try{Process.Start(new ProcessStartInfo(Assembly.GetExecutingAssembly().Location,"--apply"){UseShellExecute=true,Verb="runas"});Close();}catch{status.Text="Autorização cancelada. A rede não foi alterada.";}}};
- var n=new Button{Left=24,Top=339,Width=535,Height=36,Text="Abrir configurações da rede no Windows"}; Controls.Add(n); n.Click+=delegate{try{Process.Start("ms-settings:network");}catch{status.Text="Abra Configurações do Windows > Rede e Internet e escolha Privada na sua rede doméstica.";}};
+ var release=new Button{Left=24,Top=284,Width=535,Height=42,Text="Liberar ZennoTia na rede privada",BackColor=ColorTranslator.FromHtml("#27734C"),ForeColor=Color.Black,FlatStyle=FlatStyle.Flat}; Controls.Add(release); release.Click+=delegate{ if(Admin)Apply(); else { try{Process.Start(new ProcessStartInfo(Assembly.GetExecutingAssembly().Location,"--apply"){UseShellExecute=true,Verb="runas"});Close();}catch{status.Text="Autorização cancelada. A rede não foi alterada.";}}};
+ var openSettings=new Button{Left=24,Top=339,Width=535,Height=36,Text="Abrir configurações da rede no Windows"}; Controls.Add(openSettings); openSettings.Click+=delegate{try{Process.Start("ms-settings:network");}catch{status.Text="Abra Configurações do Windows > Rede e Internet e escolha Privada na sua rede doméstica.";}};
 }
 /// <summary>
 /// Late-bound property set, needed because the firewall objects are created from ProgIDs.
