@@ -120,7 +120,7 @@ if(!LicenseManager.Premium){var account=new AccountWindow(false);account.Owner=w
 if(isExiting||generation!=connectGeneration)return;
 if(!LicenseManager.Premium){Find<TextBlock>(StringPool.Text057()).Text=LicenseManager.LoggedIn?StringPool.Text254():StringPool.Text253();return;}}
 sharedMemory=new SharedMemoryWriter();
-var frameServer=new FrameServer(4175);server=frameServer;
+var frameServer=new FrameServer(FrameServer.DefaultPort);server=frameServer;
 frameServer.Certificate=SecureStorage.GetOrCreateCertificate();
 pairingService=new PairingService(null);
 // The approver is called off the UI thread, and Dispatcher.Invoke blocks it until the user

@@ -19,7 +19,7 @@ namespace App {
     public SharedMemoryWriter() {
       // A named mutex shared with the reader of the mapping.
       mutex = new Mutex(false, StringPool.Text148());
-      map = MemoryMappedFile.CreateOrOpen(StringPool.Text093(), 6220864L, MemoryMappedFileAccess.ReadWrite);
+      map = MemoryMappedFile.CreateOrOpen(StringPool.Text093(), FrameBufferSize, MemoryMappedFileAccess.ReadWrite);
       view = map.CreateViewAccessor();
       pipe = new PipeServer();
       Clear();
