@@ -4,7 +4,7 @@ private T Find<T>(string name)where T:FrameworkElement{
 return (T)window.FindName(name);
 }
 private bool isLocalMode;private ConfigWatcher configWatcher;FrameServer server;private PairingService pairingService;private string localModeText=StringPool.Text097();private SharedMemoryWriter sharedMemory;DispatcherTimer statusTimer;DateTime lastFrameTime=DateTime.MinValue;private WorkQueue workQueue;BitmapSource pendingFrame;private int presentScheduled;
-private volatile bool optionEnabled;private volatile int averageDecodeMicros;private int remoteStatCount,remoteStatMicros,remoteStatOther;private int receivedFrames,shownFrames;private DateTime rateWindowStart=DateTime.UtcNow;private double receiveRate,displayRate;private bool licenseRefreshRunning,connecting;private int connectGeneration;
+private volatile bool mirrorEnabled;private volatile int averageDecodeMicros;private int remoteStatCount,remoteStatMicros,remoteStatOther;private int receivedFrames,shownFrames;private DateTime rateWindowStart=DateTime.UtcNow;private double receiveRate,displayRate;private bool licenseRefreshRunning,connecting;private int connectGeneration;
 private string SettingsPath{get{
 return System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),StringPool.Text000(),StringPool.Text001());
 }}
@@ -88,9 +88,9 @@ ApplyLicenseState();
 Find<Button>(StringPool.Text027()).Click+=OnNetworkModeClicked;
 Find<Button>(StringPool.Text028()).Click+=OnLocalModeClicked;
 Find<Button>(StringPool.Text029()).Click+=OnConnectClicked;
-{string[]names={StringPool.Text030(),StringPool.Text031(),StringPool.Text032(),StringPool.Text033()};for(int i=0;i<names.Length;i++){string name=names[i];Find<ComboBox>(name).SelectionChanged+=OnSelectionChanged;}}
-Find<CheckBox>(StringPool.Text034()).Checked+=OnOptionChecked;
-Find<CheckBox>(StringPool.Text034()).Unchecked+=OnOptionUnchecked;
+foreach(string name in new[]{StringPool.Text030(),StringPool.Text031(),StringPool.Text032(),StringPool.Text033()})Find<ComboBox>(name).SelectionChanged+=OnSelectionChanged;
+Find<CheckBox>(StringPool.Text034()).Checked+=OnMirrorChecked;
+Find<CheckBox>(StringPool.Text034()).Unchecked+=OnMirrorUnchecked;
 window.Closed+=OnWindowClosed;
 UpdateStreamSettings();SetMode(false);
 // The external tool gets 3 s to exit with code 0, its output drained so a full pipe cannot block it.
@@ -139,12 +139,12 @@ frameServer.AddFrameReceived(new Action<string>(status=>window.Dispatcher.BeginI
 // slow UI skips stale frames and never builds a backlog. The decode time is capped at 1,000,000
 // µs, and the first sample seeds the average directly. After that the average moves 10% toward
 // each sample: an average of 10,000 µs and a 20,000 µs frame give 11,000 µs.
-var queue=workQueue=new WorkQueue((bytes,length)=>{try{long start=Stopwatch.GetTimestamp();var frame=ImageDecoder.DecodeFrame(bytes,length,targetWidth,optionEnabled);ImageDecoder.CopyToSharedMemory(frame,sharedMemory);int micros=(int)Math.Min(1000000L,(Stopwatch.GetTimestamp()-start)*1000000L/Stopwatch.Frequency);averageDecodeMicros=averageDecodeMicros==0?micros:(int)(averageDecodeMicros*0.9+micros*0.1);Interlocked.Exchange(ref pendingFrame,frame);if(Interlocked.Exchange(ref presentScheduled,1)==0)window.Dispatcher.BeginInvoke(DispatcherPriority.Render,new Action(()=>{Interlocked.Exchange(ref presentScheduled,0);var latest=Interlocked.Exchange(ref pendingFrame,null);if(server==frameServer&&latest!=null)ShowFrame(latest);}));}catch(Exception frameError){window.Dispatcher.BeginInvoke(new Action(()=>{if(server==frameServer){Find<TextBlock>(StringPool.Text057()).Text=StringPool.Text331()+frameError.Message;Logger.WriteLog(StringPool.Text332()+frameError.GetType().Name+StringPool.Text082()+frameError.Message);}}));}});
+var queue=workQueue=new WorkQueue((bytes,rotation)=>{try{long start=Stopwatch.GetTimestamp();var frame=ImageDecoder.DecodeFrame(bytes,rotation,targetWidth,mirrorEnabled);ImageDecoder.CopyToSharedMemory(frame,sharedMemory);int micros=(int)Math.Min(1000000L,(Stopwatch.GetTimestamp()-start)*1000000L/Stopwatch.Frequency);averageDecodeMicros=averageDecodeMicros==0?micros:(int)(averageDecodeMicros*0.9+micros*0.1);Interlocked.Exchange(ref pendingFrame,frame);if(Interlocked.Exchange(ref presentScheduled,1)==0)window.Dispatcher.BeginInvoke(DispatcherPriority.Render,new Action(()=>{Interlocked.Exchange(ref presentScheduled,0);var latest=Interlocked.Exchange(ref pendingFrame,null);if(server==frameServer&&latest!=null)ShowFrame(latest);}));}catch(Exception frameError){window.Dispatcher.BeginInvoke(new Action(()=>{if(server==frameServer){Find<TextBlock>(StringPool.Text057()).Text=StringPool.Text331()+frameError.Message;Logger.WriteLog(StringPool.Text332()+frameError.GetType().Name+StringPool.Text082()+frameError.Message);}}));}});
 frameServer.AddFrameReceived(new Action<int,int,int,int>(OnRemoteStats));
 // Counters are reset before the frame handler is registered, so the first rate window starts
 // clean.
 receivedFrames=shownFrames=remoteStatCount=averageDecodeMicros=0;rateWindowStart=DateTime.UtcNow;
-frameServer.AddFrameReceived(new Action<byte[],int>((bytes,length)=>{Interlocked.Increment(ref receivedFrames);queue.Enqueue(bytes,length);}));
+frameServer.AddFrameReceived(new Action<byte[],int>((bytes,rotation)=>{Interlocked.Increment(ref receivedFrames);queue.Enqueue(bytes,rotation);}));
 frameServer.Start();pairingService.Start();
 configWatcher=new ConfigWatcher(AppDomain.CurrentDomain.BaseDirectory,text=>window.Dispatcher.BeginInvoke(new Action(()=>{if(server!=frameServer)return;localModeText=text;if(isLocalMode)Find<TextBlock>(StringPool.Text042()).Text=text;})));
 configWatcher.Applied=()=>{if(server==frameServer)frameServer.CloseClient();};configWatcher.Refresh(isLocalMode);configWatcher.StartTimer();
@@ -197,8 +197,8 @@ private void OnNetworkModeClicked(object sender,RoutedEventArgs e){SetMode(false
 private void OnLocalModeClicked(object sender,RoutedEventArgs e){SetMode(true);}
 private void OnConnectClicked(object sender,RoutedEventArgs e){if(server==null)Connect();else Disconnect();}
 private void OnSelectionChanged(object sender,SelectionChangedEventArgs e){UpdateStreamSettings();SaveSettings();}
-private void OnOptionChecked(object sender,RoutedEventArgs e){UpdateStreamSettings();SaveSettings();}
-private void OnOptionUnchecked(object sender,RoutedEventArgs e){UpdateStreamSettings();SaveSettings();}
+private void OnMirrorChecked(object sender,RoutedEventArgs e){UpdateStreamSettings();SaveSettings();}
+private void OnMirrorUnchecked(object sender,RoutedEventArgs e){UpdateStreamSettings();SaveSettings();}
 private void OnPreviewClicked(object sender,RoutedEventArgs e){OpenPreviewWindow();}
 /// <summary>
 /// The generation is bumped first, so a Connect still awaiting the licence refresh or the account
@@ -241,14 +241,14 @@ private void ApplyLicenseState(){bool premium=LicenseManager.Premium;if(server!=
 /// The settings string goes to the sender through InfoProvider. The label keeps only the text
 /// before '·'.
 /// </summary>
-private void UpdateStreamSettings(){int[]widths=ResolutionLimits.Widths;int[]heights=ResolutionLimits.Heights;int[]frameRates=ResolutionLimits.FrameRates;int index=Find<ComboBox>(StringPool.Text030()).SelectedIndex;targetWidth=widths[index];optionEnabled=Find<CheckBox>(StringPool.Text034()).IsChecked==true;string format=Find<ComboBox>(StringPool.Text032()).SelectedIndex==0?StringPool.Text078():StringPool.Text077();string quality=new[]{StringPool.Text079(),StringPool.Text080(),StringPool.Text081()}[Find<ComboBox>(StringPool.Text033()).SelectedIndex];streamSettings=widths[index]+StringPool.Text082()+heights[index]+StringPool.Text082()+frameRates[Find<ComboBox>(StringPool.Text031()).SelectedIndex]+StringPool.Text082()+format+StringPool.Text082()+quality+StringPool.Text082()+(optionEnabled?StringPool.Text084():StringPool.Text083());Find<TextBlock>(StringPool.Text070()).Text=GetSelectedText(StringPool.Text030()).Split('·')[0].Trim()+StringPool.Text085()+GetSelectedText(StringPool.Text032());}
+private void UpdateStreamSettings(){int[]widths=ResolutionLimits.Widths;int[]heights=ResolutionLimits.Heights;int[]frameRates=ResolutionLimits.FrameRates;int index=Find<ComboBox>(StringPool.Text030()).SelectedIndex;targetWidth=widths[index];mirrorEnabled=Find<CheckBox>(StringPool.Text034()).IsChecked==true;string format=Find<ComboBox>(StringPool.Text032()).SelectedIndex==0?StringPool.Text078():StringPool.Text077();string quality=new[]{StringPool.Text079(),StringPool.Text080(),StringPool.Text081()}[Find<ComboBox>(StringPool.Text033()).SelectedIndex];streamSettings=widths[index]+StringPool.Text082()+heights[index]+StringPool.Text082()+frameRates[Find<ComboBox>(StringPool.Text031()).SelectedIndex]+StringPool.Text082()+format+StringPool.Text082()+quality+StringPool.Text082()+(mirrorEnabled?StringPool.Text084():StringPool.Text083());Find<TextBlock>(StringPool.Text070()).Text=GetSelectedText(StringPool.Text030()).Split('·')[0].Trim()+StringPool.Text085()+GetSelectedText(StringPool.Text032());}
 private string GetSelectedText(string name){return((ComboBoxItem)Find<ComboBox>(name).SelectedItem).Content.ToString();}
 /// <summary>
 /// The line order here must match what LoadSettings reads back.
 /// </summary>
-private void SaveSettings(){try{Directory.CreateDirectory(Path.GetDirectoryName(SettingsPath));File.WriteAllLines(SettingsPath,new[]{Find<ComboBox>(StringPool.Text030()).SelectedIndex.ToString(),Find<ComboBox>(StringPool.Text031()).SelectedIndex.ToString(),Find<ComboBox>(StringPool.Text032()).SelectedIndex.ToString(),Find<ComboBox>(StringPool.Text033()).SelectedIndex.ToString(),optionEnabled?StringPool.Text084():StringPool.Text083(),StringPool.Text086()});Find<TextBlock>(StringPool.Text087()).Text=StringPool.Text088();}catch{Find<TextBlock>(StringPool.Text087()).Text=StringPool.Text089();}}
+private void SaveSettings(){try{Directory.CreateDirectory(Path.GetDirectoryName(SettingsPath));File.WriteAllLines(SettingsPath,new[]{Find<ComboBox>(StringPool.Text030()).SelectedIndex.ToString(),Find<ComboBox>(StringPool.Text031()).SelectedIndex.ToString(),Find<ComboBox>(StringPool.Text032()).SelectedIndex.ToString(),Find<ComboBox>(StringPool.Text033()).SelectedIndex.ToString(),mirrorEnabled?StringPool.Text084():StringPool.Text083(),StringPool.Text086()});Find<TextBlock>(StringPool.Text087()).Text=StringPool.Text088();}catch{Find<TextBlock>(StringPool.Text087()).Text=StringPool.Text089();}}
 /// <summary>
-/// The settings file holds four combo indices, the option flag and a marker on the sixth line.
+/// The settings file holds four combo indices, the mirror flag and a marker on the sixth line.
 /// Without that marker the frame-rate combo (index 1) is reset to 0 rather than read. An index that
 /// fails to parse or is out of range leaves its combo as it is. A file too short to read makes the
 /// rest of the load stop silently.
