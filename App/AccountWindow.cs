@@ -35,7 +35,7 @@ namespace App
         {
             this.forceSignIn = forceSignIn;
             Title = StringPool.Text197(); Width = 500; Height = 740; MinWidth = 420; MinHeight = 580; Background = Brush(StringPool.Text198()); Foreground = textBrush; FontFamily = new FontFamily(StringPool.Text199()); WindowStartupLocation = WindowStartupLocation.CenterOwner;
-            ScrollViewer s = new ScrollViewer { Content = rootPanel, VerticalScrollBarVisibility = ScrollBarVisibility.Auto }; Content = s;
+            Content = new ScrollViewer { Content = rootPanel, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
 
             using (Stream icon = Assembly.GetExecutingAssembly().GetManifestResourceStream(StringPool.Text023()))
             {
@@ -229,8 +229,7 @@ namespace App
         /// </summary>
         private static void OnPortalClick(object s, RoutedEventArgs e)
         {
-            ProcessStartInfo i = new ProcessStartInfo(LicenseManager.PortalUrl) { UseShellExecute = true };
-            Process.Start(i);
+            Process.Start(new ProcessStartInfo(LicenseManager.PortalUrl) { UseShellExecute = true });
         }
         private async Task ShowQrCodeAsync()
         {
@@ -324,8 +323,8 @@ namespace App
         {
             Dictionary<string, object> p = await LicenseManager.SendApiRequestAsync(StringPool.Text322(), StringPool.Text272(), null, true);
 
-            StackPanel botPanel = new StackPanel { Margin = new Thickness(24) };
-            Window botWin = new Window
+            StackPanel devicesPanel = new StackPanel { Margin = new Thickness(24) };
+            Window devicesWindow = new Window
             {
                 Title = StringPool.Text323(),
                 Width = 460,
@@ -334,45 +333,45 @@ namespace App
                 Icon = Icon,
                 Background = Background,
                 WindowStartupLocation = WindowStartupLocation.CenterOwner,
-                Content = new ScrollViewer { Content = botPanel, VerticalScrollBarVisibility = ScrollBarVisibility.Auto }
+                Content = new ScrollViewer { Content = devicesPanel, VerticalScrollBarVisibility = ScrollBarVisibility.Auto }
             };
 
-            botPanel.Children.Add(this.CreateText(StringPool.Text212(), 23));
-            botPanel.Children.Add(this.CreateText(StringPool.Text324(), 14, true));
+            devicesPanel.Children.Add(this.CreateText(StringPool.Text212(), 23));
+            devicesPanel.Children.Add(this.CreateText(StringPool.Text324(), 14, true));
 
             // Each entry is a dictionary; every device gets its own revoke button.
             foreach (object item in (IEnumerable)p[StringPool.Text100()])
             {
-                Dictionary<string, object> b = (Dictionary<string, object>)item;
+                Dictionary<string, object> device = (Dictionary<string, object>)item;
                 // Declared inside the loop body, so each click handler captures its own device
                 // values.
-                string ch = LicenseManager.GetStringValue(b, StringPool.Text325());
-                string ev = LicenseManager.GetStringValue(b, StringPool.Text326());
+                string deviceId = LicenseManager.GetStringValue(device, StringPool.Text325());
+                string deviceName = LicenseManager.GetStringValue(device, StringPool.Text326());
 
-                Button bb = this.AddButton(botPanel, StringPool.Text327() + ev);
-                bb.Click += async (sender, args) =>
+                Button revokeButton = this.AddButton(devicesPanel, StringPool.Text327() + deviceName);
+                revokeButton.Click += async (sender, args) =>
                 {
-                    if (MessageBox.Show(botWin, StringPool.Text327() + ev + StringPool.Text337(),
+                    if (MessageBox.Show(devicesWindow, StringPool.Text327() + deviceName + StringPool.Text337(),
                         StringPool.Text000(), MessageBoxButton.YesNo) != MessageBoxResult.Yes) return;
                     // Disabled while the request runs to block a second revoke; re-enabled only if
                     // it fails.
-                    bb.IsEnabled = false;
+                    revokeButton.IsEnabled = false;
                     try
                     {
-                        await LicenseManager.SendApiRequestAsync(StringPool.Text338() + Uri.EscapeDataString(ch),
+                        await LicenseManager.SendApiRequestAsync(StringPool.Text338() + Uri.EscapeDataString(deviceId),
                             StringPool.Text339(), null, true);
                         // The button is removed only after the server accepts the revoke.
-                        botPanel.Children.Remove(bb);
+                        devicesPanel.Children.Remove(revokeButton);
                     }
                     catch (Exception ex)
                     {
-                        MessageBox.Show(botWin, ex.Message, StringPool.Text000());
-                        bb.IsEnabled = true;
+                        MessageBox.Show(devicesWindow, ex.Message, StringPool.Text000());
+                        revokeButton.IsEnabled = true;
                     }
                 };
             }
             // Like the QR dialog, this keeps the window busy until the dialog closes.
-            botWin.ShowDialog();
+            devicesWindow.ShowDialog();
         }
     }
 }
